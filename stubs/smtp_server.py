@@ -1,0 +1,35 @@
+# Local mail server for the monitor: Debian's aiosmtpd on localhost, standing in for the SMTP server
+# that the monitor mails through. It requires STARTTLS (accepting TLS 1.0, all that Mono's SmtpClient
+# offers) with a certificate for localhost that it makes and has Mono trust on its first start, accepts
+# only the given login, and stores each message as a file in MAILDIR/new/.
+# Usage: /usr/bin/python3 smtp_server.py PORT USERNAME PASSWORD MAILDIR
+import os, ssl, subprocess, sys, threading
+from aiosmtpd.controller import Controller
+from aiosmtpd.handlers import Mailbox
+from aiosmtpd.smtp import AuthResult
+
+port, username, password, maildir = sys.argv[1:5]
+here = os.path.dirname(os.path.abspath(__file__))
+cert, key = os.path.join(here, "localhost.pem"), os.path.join(here, "localhost-key.pem")
+if not os.path.exists(cert):
+    subprocess.run(["openssl", "req", "-x509", "-newkey", "rsa:2048", "-nodes", "-days", "3650",
+                    "-subj", "/CN=localhost", "-addext", "subjectAltName=DNS:localhost",
+                    "-keyout", key, "-out", cert], check=True, capture_output=True)
+    subprocess.run(["cert-sync", "--user", cert], check=True, capture_output=True)
+
+context = ssl.SSLContext(ssl.PROTOCOL_TLS_SERVER)
+context.minimum_version = ssl.TLSVersion.TLSv1
+context.set_ciphers("DEFAULT:@SECLEVEL=0")
+context.load_cert_chain(cert, key)
+
+
+def authenticate(server, session, envelope, mechanism, auth_data):
+    login = getattr(auth_data, "login", None)
+    return AuthResult(success=login == username.encode() and auth_data.password == password.encode())
+
+
+controller = Controller(Mailbox(maildir), hostname="localhost", port=int(port), tls_context=context,
+                        require_starttls=True, authenticator=authenticate, auth_require_tls=True)
+controller.start()
+print(f"listening on localhost:{port}, mail in {maildir}/new", flush=True)
+threading.Event().wait()
