@@ -11,6 +11,13 @@ namespace VellaNo
         /// </summary>
         public int EventId { get; set; } = 0;
 
+        /// <summary>
+        /// The log name, which the alert subjects show.
+        /// </summary>
+        public override string ToString()
+        {
+            return LogName;
+        }
 
     }
 }

@@ -3,11 +3,12 @@
 # offers) with a certificate for localhost that it makes and has Mono trust on its first start, accepts
 # only the given login, and stores each message as a file in MAILDIR/new/.
 # Usage: /usr/bin/python3 smtp_server.py PORT USERNAME PASSWORD MAILDIR
-import os, ssl, subprocess, sys, threading
+import os, ssl, subprocess, sys, threading, warnings
 from aiosmtpd.controller import Controller
 from aiosmtpd.handlers import Mailbox
 from aiosmtpd.smtp import AuthResult
 
+warnings.simplefilter("ignore")  # TLS 1.0 and aiosmtpd's login_data are deprecated
 port, username, password, maildir = sys.argv[1:5]
 here = os.path.dirname(os.path.abspath(__file__))
 cert, key = os.path.join(here, "localhost.pem"), os.path.join(here, "localhost-key.pem")
@@ -25,7 +26,8 @@ context.load_cert_chain(cert, key)
 
 def authenticate(server, session, envelope, mechanism, auth_data):
     login = getattr(auth_data, "login", None)
-    return AuthResult(success=login == username.encode() and auth_data.password == password.encode())
+    ok = login == username.encode() and auth_data.password == password.encode()
+    return AuthResult(success=ok, handled=False)  # handled=False: the server answers 535 on a refusal
 
 
 controller = Controller(Mailbox(maildir), hostname="localhost", port=int(port), tls_context=context,
