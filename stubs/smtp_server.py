@@ -8,13 +8,14 @@ from aiosmtpd.controller import Controller
 from aiosmtpd.handlers import Mailbox
 from aiosmtpd.smtp import AuthResult
 
-warnings.simplefilter("ignore")  # TLS 1.0 and aiosmtpd's login_data are deprecated
+warnings.simplefilter("ignore", DeprecationWarning)  # for TLS 1.0
 port, username, password, maildir = sys.argv[1:5]
 here = os.path.dirname(os.path.abspath(__file__))
 cert, key = os.path.join(here, "localhost.pem"), os.path.join(here, "localhost-key.pem")
 if not os.path.exists(cert):
+    # A subject of its own (O=...), so that Mono matches it and not a certificate made for another checkout.
     subprocess.run(["openssl", "req", "-x509", "-newkey", "rsa:2048", "-nodes", "-days", "3650",
-                    "-subj", "/CN=localhost", "-addext", "subjectAltName=DNS:localhost",
+                    "-subj", "/CN=localhost/O=" + os.urandom(8).hex(), "-addext", "subjectAltName=DNS:localhost",
                     "-keyout", key, "-out", cert], check=True, capture_output=True)
     subprocess.run(["cert-sync", "--user", cert], check=True, capture_output=True)
 
