@@ -10,7 +10,7 @@ namespace VellaNo.Tests
         static string Services(string service, string status)
         {
             string folder = Monitor.TempFolder();
-            if (service != null) File.WriteAllText(Path.Combine(folder, service), status);
+            File.WriteAllText(Path.Combine(folder, service), status);
             return folder;
         }
 
