@@ -12,8 +12,8 @@ for service in GalteMexAuthenticationService ADAM_GalteMex; do
 done
 export SERVICE_STATUS_DIR=$run/services MONO_EVENTLOG_TYPE=local:$run/eventlog
 csharp -e 'if (!System.Diagnostics.EventLog.SourceExists("ADAM [GalteMex]")) System.Diagnostics.EventLog.CreateEventSource("ADAM [GalteMex]", "ADAM (GalteMex)");'
-/usr/bin/python3 stubs/smtp_server.py "$(setting SmtpPort)" "$(setting SmtpUsername)" "$(setting SmtpPassword)" "$run/mail" &
+exec 3< <(/usr/bin/python3 stubs/smtp_server.py "$(setting SmtpPort)" "$(setting SmtpUsername)" "$(setting SmtpPassword)" "$run/mail")
 trap 'kill $!' EXIT
-sleep 2
+read -r ready <&3 && echo "$ready"  # the mail server's line once it listens
 cd src/bin/Debug/net48
 mono VellaNo.exe

@@ -26,8 +26,7 @@ context.load_cert_chain(cert, key)
 
 
 def authenticate(server, session, envelope, mechanism, auth_data):
-    login = getattr(auth_data, "login", None)
-    ok = login == username.encode() and auth_data.password == password.encode()
+    ok = auth_data.login == username.encode() and auth_data.password == password.encode()
     return AuthResult(success=ok, handled=False)  # handled=False: the server answers 535 on a refusal
 
 

@@ -7,7 +7,7 @@ namespace VellaNo.Tests
     public class EventLogTests
     {
         const string LogName = "ADAM (GalteMex)", Source = "ADAM [GalteMex]";
-        const string ById = "{\"LogName\":\"ADAM (GalteMex)\",\"EventId\":1988}";
+        const string ById = "{\"LogName\":\"" + LogName + "\",\"EventId\":1988}";
 
         // A new local event log holding these entries, written now.
         static string EventLog(params (string Source, string Message, int Id)[] entries)

@@ -33,7 +33,7 @@ namespace VellaNo.Tests
 
         public static DateTime At(int days) => DateTime.Today.AddDays(days).AddHours(10);
 
-        // Runs the monitor for ten seconds at most, its clock starting at `at`; Ended: it ended by itself.
+        // Runs the monitor for ten seconds at most, its clock starting at `at`; Ended: it ended by itself, with exit code 0.
         public static (string Output, bool Ended) Run(Dictionary<string, string> settings, DateTime at,
             string serviceStatusDir = null, string eventLogDir = null)
         {
