@@ -14,6 +14,7 @@ export SERVICE_STATUS_DIR=$run/services MONO_EVENTLOG_TYPE=local:$run/eventlog
 csharp -e 'if (!System.Diagnostics.EventLog.SourceExists("ADAM [GalteMex]")) System.Diagnostics.EventLog.CreateEventSource("ADAM [GalteMex]", "ADAM (GalteMex)");'
 exec 3< <(/usr/bin/python3 stubs/smtp_server.py "$(setting SmtpPort)" "$(setting SmtpUsername)" "$(setting SmtpPassword)" "$run/mail")
 trap 'kill $!' EXIT
-read -r ready <&3 && echo "$ready"  # the mail server's line once it listens
+read -r ready <&3  # the mail server's line once it listens; none ends the start
+echo "$ready"
 cd src/bin/Debug/net48
 mono VellaNo.exe
