@@ -45,9 +45,8 @@ namespace VellaNo
             string emailAddresses = ConfigurationManager.AppSettings["notifyList"];
             if (!string.IsNullOrEmpty(emailAddresses))
             {
-                // Entries are split on ';' as written, so a trailing separator yields an empty
-                // recipient.
-                notifyList = new List<string>(emailAddresses.Split(';'));
+                // Entries are split on ';'; empty entries, as from a trailing separator, are dropped.
+                notifyList = new List<string>(emailAddresses.Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries));
             }
             else
             {
@@ -81,8 +80,7 @@ namespace VellaNo
           
 
 
-            // Loops for the life of the process; a check that runs past a minute boundary pushes
-            // the next check later.
+            // Loops for the life of the process, waking at the start of each minute.
             while (true)
             {
                 DateTime now = DateTime.Now;
@@ -118,8 +116,8 @@ namespace VellaNo
                     
                 }
 
-                // Sleep for 1 minute before the next check
-                System.Threading.Thread.Sleep(60000); // 1 minute
+                // Sleep until the next minute starts, so that the time the checks take does not add up
+                System.Threading.Thread.Sleep(60000 - (int)(DateTime.Now.TimeOfDay.TotalMilliseconds % 60000));
             }
         }
 
@@ -155,6 +153,10 @@ namespace VellaNo
             catch (InvalidOperationException e)
             {
                 Console.WriteLine("Error: " + e.Message);
+            }
+            finally
+            {
+                sc.Dispose();
             }
         }
 
@@ -236,8 +238,7 @@ namespace VellaNo
                 {
 
                     string eventDetails = "The following replication error event was detected in the ADAM log:" + Environment.NewLine + Environment.NewLine;
-                    // InstanceId is shown here, while EventID is what matching compares.
-                    eventDetails += $"Event ID: {entry.InstanceId}{Environment.NewLine}";
+                    eventDetails += $"Event ID: {entry.EventID}{Environment.NewLine}";
                     eventDetails += $"Source: {entry.Source}{Environment.NewLine}";
                     eventDetails += $"Time Generated: {entry.TimeGenerated}{Environment.NewLine}";
                     eventDetails += $"Message: {entry.Message}{Environment.NewLine}";

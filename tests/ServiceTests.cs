@@ -15,9 +15,9 @@ namespace VellaNo.Tests
         }
 
         [Fact]
-        public void StoppedServiceMailsEachRecipientAndRunningServiceSendsNothing()
+        public void StoppedServiceMailsEachRecipientOfAListEndingInASeparatorAndRunningServiceSendsNothing()
         {
-            var settings = Monitor.Settings("stopped1@localhost;stopped2@localhost");
+            var settings = Monitor.Settings("stopped1@localhost;stopped2@localhost;");
             settings["monitorAPI"] = settings["monitorADLDS"] = "true";
             string services = Services("ADAM_GalteMex", "Stopped");
             File.WriteAllText(Path.Combine(services, "GalteMexAuthenticationService"), "Running");
@@ -33,6 +33,7 @@ namespace VellaNo.Tests
                 Assert.Contains($"From: {Monitor.Username}\nTo: {recipient}\nSubject: GalteMex monitor alert in server {host} for service: GalteMex AD LDS\n", mail);
                 Assert.Contains($"The service GalteMex AD LDS is not running. Log into the server {host},", mail);
             }
+            Assert.Contains("Checkig for events", run.Output);
         }
 
         [Theory]
