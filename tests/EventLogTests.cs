@@ -55,8 +55,10 @@ namespace VellaNo.Tests
             string log = EventLog(("ADAM [Other]", "replication failed", 1), (Source, "Replication failed", 2),
                 (Source, "replication failed once", 3), (Source, "replication failed twice", 4));
             string entry = $"{{\"LogName\":\"{LogName}\",\"sourceName\":\"{Source}\",\"dataPattern\":\"replication\"}}";
+            var settings = Monitor.Settings("pattern@localhost", entry);
+            settings["checkLastDays"] = "2";  // the entries, written now, lie inside the window whatever the hour
 
-            Monitor.Run(Monitor.Settings("pattern@localhost", entry), Monitor.At(1), eventLogDir: log);
+            Monitor.Run(settings, Monitor.At(1), eventLogDir: log);
 
             Assert.Contains("\nMessage: replication failed once", Assert.Single(Monitor.MailTo("pattern@localhost")));
         }
