@@ -131,18 +131,15 @@ namespace VellaNo
 
             try
             {
-                ServiceControllerStatus serviceStatus = sc.Status;
-                if (serviceStatus == ServiceControllerStatus.Running)
+                if (sc.Status == ServiceControllerStatus.Running)
                 {
                     // Service is running
-                    string message = $"{friendlyName}({serviceName}) is running";
-                    Console.WriteLine(message);
+                    Console.WriteLine($"{friendlyName}({serviceName}) is running");
                 }
                 else
                 {
                     // Service is not running
-                    string message = $"{friendlyName}({serviceName}) is not running";
-                    Console.WriteLine(message);
+                    Console.WriteLine($"{friendlyName}({serviceName}) is not running");
 
                     string subject = $"GalteMex monitor alert in server {monitoredHostname} for service: {friendlyName}";
                     string body = $"The service {friendlyName} is not running. Log into the server {monitoredHostname}, open the services window, look for GalteMex API and start it.";
@@ -168,8 +165,7 @@ namespace VellaNo
         /// </summary>
         private static void CheckEventLogAndSendEmail(EventEntry logEvent, int daysBack)
         {
-            DateTime currentTime = DateTime.Now;
-            DateTime startTime = currentTime.AddDays(-daysBack);
+            DateTime startTime = DateTime.Now.AddDays(-daysBack);
 
             using (EventLog eventLog = new EventLog(logEvent.LogName))
             {
@@ -198,8 +194,7 @@ namespace VellaNo
                         // test on the message.
                         if (entry.Source == logEvent.sourceName && entry.TimeGenerated >= startTime)
                         {
-                            string eventData = entry.Message;
-                            if (eventData.Contains(logEvent.dataPattern))
+                            if (entry.Message.Contains(logEvent.dataPattern))
                             {
                                 string subject = $"GalteMex monitor alert in server {monitoredHostname} for log: {logEvent}";
                                 string body = $"The GalteMex monitor has found the following alert in the server's Event Viewer. If you already have taken a corrective action, please ignore this message";
