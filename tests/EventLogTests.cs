@@ -26,10 +26,7 @@ namespace VellaNo.Tests
         public void EachEntryWithTheIdInsideTheWindowIsMailedWithItsDetails()
         {
             string log = EventLog((Source, "first failure", 1988), (Source, "other id", 1989), (Source, "second failure", 1988));
-            var settings = Monitor.Settings("id@localhost", ById);
-            settings["checkLastDays"] = "2";
-
-            Monitor.Run(settings, Monitor.At(1), eventLogDir: log);
+            Monitor.Run(Monitor.Settings("id@localhost", ById), Monitor.At(1), eventLogDir: log);
 
             string[] mails = Monitor.MailTo("id@localhost");
             Assert.Equal(2, mails.Length);
@@ -55,10 +52,7 @@ namespace VellaNo.Tests
             string log = EventLog(("ADAM [Other]", "replication failed", 1), (Source, "Replication failed", 2),
                 (Source, "replication failed once", 3), (Source, "replication failed twice", 4));
             string entry = $"{{\"LogName\":\"{LogName}\",\"sourceName\":\"{Source}\",\"dataPattern\":\"replication\"}}";
-            var settings = Monitor.Settings("pattern@localhost", entry);
-            settings["checkLastDays"] = "2";  // the entries, written now, lie inside the window whatever the hour
-
-            Monitor.Run(settings, Monitor.At(1), eventLogDir: log);
+            Monitor.Run(Monitor.Settings("pattern@localhost", entry), Monitor.At(1), eventLogDir: log);
 
             Assert.Contains("\nMessage: replication failed once", Assert.Single(Monitor.MailTo("pattern@localhost")));
         }

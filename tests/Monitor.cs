@@ -22,12 +22,13 @@ namespace VellaNo.Tests
         public static string TempFolder() => Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"))).FullName;
 
         // Valid settings whose last eventsList entry reads an empty log, so that its "Checkig" line shows
-        // that the checks before it are done. A null value leaves the key out.
+        // that the checks before it are done. A null value leaves the key out. The two-day window holds entries
+        // written now, whatever the hour, when the clock starts at At(1).
         public static Dictionary<string, string> Settings(string notifyList, string entry = null) => new Dictionary<string, string>
         {
             ["SmtpServer"] = "localhost", ["SmtpPort"] = SmtpPort.ToString(), ["SmtpUsername"] = Username,
             ["SmtpPassword"] = Password, ["runEveryMinutes"] = "5", ["notifyList"] = notifyList, ["monitorADLDS"] = "false",
-            ["monitorAPI"] = "false", ["monitorReplication"] = "true", ["checkLastDays"] = "1",
+            ["monitorAPI"] = "false", ["monitorReplication"] = "true", ["checkLastDays"] = "2",
             ["eventsList"] = $"[{entry}{(entry == null ? "" : ",")}{{\"LogName\":\"ADAM (GalteMex)\",\"EventId\":7}}]",
         };
 

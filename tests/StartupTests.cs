@@ -33,7 +33,7 @@ namespace VellaNo.Tests
             var run = Monitor.Run(settings, Monitor.At(1));
 
             Assert.False(run.Ended);
-            Assert.Contains($"Valid runEveryMinutes value: {runEveryMinutes}\nValid checkLastDays value: 1\n", run.Output);
+            Assert.Contains($"Valid runEveryMinutes value: {runEveryMinutes}\nValid checkLastDays value: 2\n", run.Output);
             Assert.Equal(runs, run.Output.Contains("Checkig for events in LogName: ADAM (GalteMex), EventId: 7"));
         }
     }
